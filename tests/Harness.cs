@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -60,24 +59,50 @@ static class Harness {
         Assert.Equal(0, Work("use-iso --iso " + BurnerLauncher.Quote(Image(image))).Item1);
     }
 
+    static readonly SynchronizationContext Window = StartWindowThread();
+
     /// <summary>
-    /// Opens the launcher window on its own UI thread, waits for its start-up work, runs body
-    /// there and closes the window.
+    /// Windows Forms under Mono keeps to one UI thread, so every window of the tests lives on this
+    /// one, which runs a message loop for the whole run.
     /// </summary>
-    internal static void Run(Func<BurnerLauncher, Task> body) {
-        Exception error = null;
+    static SynchronizationContext StartWindowThread() {
+        SynchronizationContext context = null;
+        var started = new ManualResetEventSlim();
         var thread = new Thread(() => {
-            var form = new BurnerLauncher();
-            form.Shown += async delegate {
-                try { await Idle(form); await body(form); } catch (Exception e) { error = e; }
-                if (!form.IsDisposed) { typeof(BurnerLauncher).GetField("busy", Any).SetValue(form, false); form.Close(); }
-            };
-            Application.Run(form);
-        });
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            started.Set();
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(2))) throw new TimeoutException("The window did not close.");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        started.Wait();
+        return context;
+    }
+
+    /// <summary>Runs body on the window thread and waits for it to end.</summary>
+    internal static void OnWindowThread(Func<Task> body) {
+        var done = new TaskCompletionSource<bool>();
+        Window.Post(async delegate {
+            try { await body(); done.SetResult(true); } catch (Exception e) { done.SetException(e); }
+        }, null);
+        if (!done.Task.Wait(TimeSpan.FromMinutes(2))) throw new TimeoutException("The window thread did not finish.");
+    }
+
+    /// <summary>
+    /// Opens the launcher window, waits for its start-up work, runs body and closes the window.
+    /// </summary>
+    internal static void Run(Func<BurnerLauncher, Task> body) {
+        OnWindowThread(async () => {
+            var shown = new TaskCompletionSource<bool>();
+            var form = new BurnerLauncher();
+            form.Shown += delegate { shown.SetResult(true); };
+            try {
+                form.Show(); await shown.Task; await Idle(form); await body(form);
+            } finally {
+                if (!form.IsDisposed) { typeof(BurnerLauncher).GetField("busy", Any).SetValue(form, false); form.Close(); }
+            }
+        });
     }
 
     internal static async Task Idle(BurnerLauncher form) {
@@ -85,6 +110,46 @@ static class Harness {
             if (i > 600) throw new TimeoutException("The launcher stayed busy.");
             await Task.Delay(50);
         }
+    }
+
+    internal static Task Operation(BurnerLauncher form, string action, string extra) {
+        return (Task)Call(form, "Operation", action, extra);
+    }
+
+    internal static void WaitUntil(Func<bool> done) {
+        for (int i = 0; !done(); i++) {
+            if (i > 1200) throw new TimeoutException("Waited a minute in vain.");
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Process ids whose command line holds every one of the given words.</summary>
+    internal static List<int> Processes(params string[] words) {
+        var found = new List<int>();
+        foreach (string folder in Directory.GetDirectories("/proc")) {
+            int id;
+            if (!int.TryParse(Path.GetFileName(folder), out id)) continue;
+            try {
+                string line = File.ReadAllText(Path.Combine(folder, "cmdline")).Replace('\0', ' ');
+                if (words.All(line.Contains)) found.Add(id);
+            } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+        return found;
+    }
+
+    /// <summary>Starts the built launcher in folder as its own process, with LAUNCH_DIRECTLY=1.</summary>
+    internal static int StartDirectly(string folder) {
+        var start = new ProcessStartInfo("mono", BurnerLauncher.Quote(Path.Combine(folder, "BurnerLauncher.exe"))) {
+            UseShellExecute = false };
+        start.EnvironmentVariables["LAUNCH_DIRECTLY"] = "1";
+        using (var launcher = Process.Start(start)) {
+            Assert.True(launcher.WaitForExit(60000));
+            return launcher.ExitCode;
+        }
+    }
+
+    internal static string Config() {
+        return File.ReadAllText(Path.Combine(Root, "GameData", "xbe-runtime", "config.json"));
     }
 
     internal static IEnumerable<Control> All(Control parent) {
