@@ -55,8 +55,8 @@ static class Harness {
         return ((Task<Tuple<int, string, string>>)Call(null, "ReadWorker", action)).Result;
     }
 
-    internal static void Ready(string image = "game.iso") {
-        Assert.Equal(0, Work("use-iso --iso " + BurnerLauncher.Quote(Image(image))).Item1);
+    internal static void Ready() {
+        Assert.Equal(0, Work("use-iso --iso " + BurnerLauncher.Quote(Image("game.iso"))).Item1);
     }
 
     static readonly SynchronizationContext Window = StartWindowThread();

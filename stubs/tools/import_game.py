@@ -88,6 +88,16 @@ def blocks(path, cancel):
                 say(percent=shown)
 
 
+def hashed(path, cancel, out):
+    """Hashes a file in chunks while writing it to out; returns its size and sha256."""
+    digest, size = hashlib.sha256(), 0
+    for block in blocks(path, cancel):
+        digest.update(block)
+        size += len(block)
+        out.write(block)
+    return size, digest.hexdigest()
+
+
 def check_xbox(path):
     try:
         with open(path, "rb") as f:
@@ -108,15 +118,10 @@ def setup(settings, iso, cancel, copy):
     data = settings["data"]
     created = not os.path.isdir(data)
     partial = os.path.join(data, "game.iso.part")
-    digest, size = hashlib.sha256(), 0
     try:
         os.makedirs(data, exist_ok=True)
         with open(partial if copy else os.devnull, "wb") as out:
-            for block in blocks(iso, cancel):
-                digest.update(block)
-                size += len(block)
-                if copy:
-                    out.write(block)
+            size, sha256 = hashed(iso, cancel, out)
     except BaseException:
         if copy and os.path.exists(partial):
             os.remove(partial)
@@ -130,7 +135,7 @@ def setup(settings, iso, cancel, copy):
     with open(os.path.join(data, "manifest.json"), "w") as f:
         json.dump({"source": "installed" if copy else "iso",
                    "image": "game.iso" if copy else iso,
-                   "size": size, "sha256": digest.hexdigest()}, f, indent=1)
+                   "size": size, "sha256": sha256}, f, indent=1)
     settings.update(source="installed" if copy else "iso", iso=iso)
     save(settings)
     say(percent=100, message="Game imported. The ISO is no longer needed." if copy
@@ -195,12 +200,10 @@ def verify(args, settings):
         raise Failure("Nothing is set up yet. Use Select Game.")
     if not os.path.isfile(image):
         raise Failure("%s is missing. Use Select Game / Repair." % image)
-    digest, size = hashlib.sha256(), 0
-    for block in blocks(image, args.cancel):
-        digest.update(block)
-        size += len(block)
+    with open(os.devnull, "wb") as out:
+        size, sha256 = hashed(image, args.cancel, out)
     found = manifest(settings["data"])
-    if size != found["size"] or digest.hexdigest() != found["sha256"]:
+    if size != found["size"] or sha256 != found["sha256"]:
         raise Failure("%s has changed since setup. Use Select Game / Repair." % image)
     say(percent=100, message="All game files are intact.")
 
@@ -313,13 +316,10 @@ def check_updates(args, settings):
 def update(args, settings):
     folder, latest, installed = release()
     download, staged = os.path.join(ROOT, "update.zip"), os.path.join(ROOT, "update")
-    digest = hashlib.sha256()
     try:
         with open(download, "wb") as out:
-            for block in blocks(os.path.join(folder, str(latest.get("file"))), args.cancel):
-                digest.update(block)
-                out.write(block)
-        if digest.hexdigest() != str(latest.get("sha256")).lower():
+            size, sha256 = hashed(os.path.join(folder, str(latest.get("file"))), args.cancel, out)
+        if sha256 != str(latest.get("sha256")).lower():
             raise Failure("The download of version %s failed its checksum. Nothing was changed."
                           % latest["version"])
         with zipfile.ZipFile(download) as pack:
