@@ -170,7 +170,7 @@ static class Harness {
 
     internal static string Status(BurnerLauncher form) { return ((Label)Get(form, "status")).Text; }
 
-    /// <summary>Answers the next message box with the button that gives answer.</summary>
+    /// <summary>Closes the next message box with answer as its result.</summary>
     internal static void Answer(DialogResult answer) {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += delegate {

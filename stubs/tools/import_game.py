@@ -143,7 +143,8 @@ def setup(settings, iso, cancel, copy):
 
 
 def status(args, settings):
-    image, is_ready = image_of(settings), ready(settings)
+    image = image_of(settings)
+    is_ready = bool(image) and os.path.isfile(image)
     row = {"ready": is_ready, "data": settings["data"], "source_mode": settings["source"] or "",
            "diagnostic_logging": settings["diagnostic_logging"],
            "skip_startup": settings["skip_startup"]}
@@ -318,7 +319,7 @@ def update(args, settings):
     download, staged = os.path.join(ROOT, "update.zip"), os.path.join(ROOT, "update")
     try:
         with open(download, "wb") as out:
-            size, sha256 = hashed(os.path.join(folder, str(latest.get("file"))), args.cancel, out)
+            sha256 = hashed(os.path.join(folder, str(latest.get("file"))), args.cancel, out)[1]
         if sha256 != str(latest.get("sha256")).lower():
             raise Failure("The download of version %s failed its checksum. Nothing was changed."
                           % latest["version"])
