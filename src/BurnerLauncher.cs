@@ -563,8 +563,10 @@ internal class BurnerLauncher : Form {
             int code = await RunWorker(action, extra + " --cancel " + Quote(cancelPath));
             // The worker's final message is saved before RefreshReady overwrites the status text.
             string message = status.Text;
-            // After a startup toggle the language list is not reloaded.
-            await RefreshReady(action != "startup");
+            // After a toggle, a verify or a texture pack the language list is not reloaded, so a
+            // pending selection is kept.
+            await RefreshReady(action != "startup" && action != "diagnostics" &&
+                action != "verify" && action != "textures");
             if (code != 0) status.Text = message;
             else { if (action == "voices") language.SelectedIndex = 4;
                    if (action == "verify") status.Text = "File verification completed successfully.";

@@ -124,7 +124,9 @@ public class LauncherTests {
         Ready();
         Run(async form => {
             Language(form).SelectedIndex = 1;
-            await Click(form, "PLAY");
+            // A toggle or a verify before Play keeps the pending choice.
+            await Click(form, "MANAGE", "SUPPORT", "DIAGNOSTIC LOGGING: OFF", "GAME FILES", "VERIFY FILES");
+            await Click(form, "manageBack", "PLAY");
             Assert.Equal("Ready to play.", Status(form));
             Assert.Equal(1, Language(form).SelectedIndex);
         });
