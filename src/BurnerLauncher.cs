@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal class BurnerLauncher : Form {
-    static readonly string Root = (AppDomain.CurrentDomain.BaseDirectory);
+    static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     readonly Label status = new Label(), heading = new Label(), description = new Label();
     readonly ProgressBar progress = new ProgressBar();
     readonly Panel pages = new Panel();
@@ -86,8 +86,7 @@ internal class BurnerLauncher : Form {
         // WaitForExit runs on the thread pool so the awaiting caller never blocks. ExitCode is
         // read only after the process has exited.
         await Task.Run(() => p.WaitForExit());
-        int code = p.ExitCode;
-        return Tuple.Create(code, await outputTask, await errorTask);
+        return Tuple.Create(p.ExitCode, await outputTask, await errorTask);
         }
     }
 
@@ -101,9 +100,9 @@ internal class BurnerLauncher : Form {
     static void Add(TableLayoutPanel page, Control control, int height) {
         // A row is appended and the control placed in it. The row height is fixed, and the
         // constructor later sums these heights into the scroll minimum.
-        page.RowCount++; int r = page.RowCount - 1;
+        page.RowCount++;
         page.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
-        page.Controls.Add(control, 0, r);
+        page.Controls.Add(control, 0, page.RowCount - 1);
     }
 
     static Label TextLabel(string text, int size = 10) {
@@ -514,7 +513,7 @@ internal class BurnerLauncher : Form {
         // last progress message.
         if (p.ExitCode != 0 && !string.IsNullOrWhiteSpace(error))
             status.Text = "Setup could not finish. " + error.Trim();
-        int code = p.ExitCode; return code;
+        return p.ExitCode;
         }
     }
 
@@ -614,8 +613,7 @@ internal class BurnerLauncher : Form {
         try {
             // The index is sent as a number, so the list order must match the numbers the worker
             // expects.
-            int language = this.language.SelectedIndex;
-            int code = await RunWorker("launch", " --language " + language);
+            int code = await RunWorker("launch", " --language " + language.SelectedIndex);
             string message = status.Text;
             // The status is re-read after the game exits, since a session can change settings.
             await RefreshReady();
