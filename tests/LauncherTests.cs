@@ -196,7 +196,9 @@ public class LauncherTests {
             });
             WaitUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
             string data = Path.Combine(Root, "GameData");
-            Assert.Equal(new[] { data, Path.Combine(data, "xbe-runtime", "hdd") }, File.ReadAllLines(opened));
+            // The two Explorer processes run at once, so their lines may come in either order.
+            Assert.Equal(new[] { data, Path.Combine(data, "xbe-runtime", "hdd") },
+                File.ReadAllLines(opened).OrderBy(line => line));
         } finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
