@@ -34,13 +34,14 @@ internal class BurnerLauncher : Form {
     /// b\\".
     /// </summary>
     internal static string Quote(string value) {
-        var b = new StringBuilder("\""); int e = 0;
-        foreach (char p in value) {
+        var quoted = new StringBuilder("\""); int backslashes = 0;
+        foreach (char c in value) {
             // Backslashes are held back until the next character shows whether they need doubling.
-            if (p == '\\') { e++; continue; }
-            b.Append('\\', p == '"' ? e * 2 + 1 : e); b.Append(p); e = 0;
+            if (c == '\\') { backslashes++; continue; }
+            quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes); quoted.Append(c);
+            backslashes = 0;
         }
-        return b.Append('\\', e * 2).Append('"').ToString();
+        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
     }
 
     /// <summary>
@@ -62,11 +63,11 @@ internal class BurnerLauncher : Form {
     /// empty dictionary, never null.
     /// </summary>
     static Dictionary<string, object> Row(string text) {
-        var r = new Dictionary<string, object>();
-        foreach (string l in text.Split('\n')) try {
-            r = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(l) ?? r;
+        var row = new Dictionary<string, object>();
+        foreach (string line in text.Split('\n')) try {
+            row = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line) ?? row;
         } catch { }
-        return r;
+        return row;
     }
 
     static string Field(Dictionary<string, object> row, string key, string fallback = "") {
@@ -196,12 +197,12 @@ internal class BurnerLauncher : Form {
         title.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         title.RowStyles.Add(new RowStyle(SizeType.Absolute, 25));
         title.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-        Label u = TextLabel("URBAN CHAOS", 30); u.Font = new Font("Arial", 30,
+        Label gameTitle = TextLabel("URBAN CHAOS", 30); gameTitle.Font = new Font("Arial", 30,
             FontStyle.Bold | FontStyle.Italic);
-        u.ForeColor = Color.FromArgb(237, 237, 222); title.Controls.Add(u, 0, 0);
-        Label r = TextLabel("RIOT RESPONSE  /  BURNER EDITION", 10);
-        r.ForeColor = Color.FromArgb(172, 183, 144);
-        title.Controls.Add(r, 0, 1); banner.Controls.Add(title); root.Controls.Add(banner, 0, 0);
+        gameTitle.ForeColor = Color.FromArgb(237, 237, 222); title.Controls.Add(gameTitle, 0, 0);
+        Label subtitle = TextLabel("RIOT RESPONSE  /  BURNER EDITION", 10);
+        subtitle.ForeColor = Color.FromArgb(172, 183, 144);
+        title.Controls.Add(subtitle, 0, 1); banner.Controls.Add(title); root.Controls.Add(banner, 0, 0);
         var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1,
             Margin = Padding.Empty };
         main.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
